@@ -1,4 +1,3 @@
-using DeviceManager.WPF.Controls.Setup;
 using DeviceManager.WPF.ViewModel;
 using Microsoft.Win32;
 using System;
@@ -7,13 +6,6 @@ using System.Net;
 using System.Runtime;
 using System.Threading;
 using System.Windows;
-using TuningLibrary.BL.Entities.Difference;
-using TuningLibrary.BL.Entities.DPF;
-using TuningLibrary.BL.Entities.ECUVersion;
-using TuningLibrary.BL.Entities.EGR;
-using TuningLibrary.BL.Entities.Ignition;
-using TuningLibrary.BL.Entities.Set;
-using TuningLibrary.BL.Entities.VehicleHistory;
 using TuningLibrary.BL.Factories.ConnectionFactory;
 using TuningLibrary.BL.Methods;
 

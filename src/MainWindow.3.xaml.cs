@@ -19,9 +19,6 @@ using System.Windows.Documents;
 using System.Windows.Media.Imaging;
 using System.Printing;
 
-using Infragistics.Windows.Chart;
-using Infragistics.Windows.Editors;
-using Infragistics.Windows.DataPresenter;
 
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -33,53 +30,18 @@ using TuningLibrary.BL.Enum.Shared;
 using TuningLibrary.BL.Factories;
 using TuningLibrary.BL.Factories.Tuning;
 using TuningLibrary.BL.Entities.Security;
-using TuningLibrary.BL.Entities.Tunes;
-using TuningLibrary.BL.Entities.Packs;
-using TuningLibrary.BL.Entities.File;
-using TuningLibrary.BL.Entities.License;
-using TuningLibrary.BL.Entities.Programme;
-using TuningLibrary.BL.Entities.Definitions;
 using TuningLibrary.BL.Entities.Command;
-using TuningLibrary.BL.Entities.Sale;
 using TuningLibrary.BL.Entities.Product;
-using TuningLibrary.BL.Entities.MapTable;
-using TuningLibrary.BL.Entities.Client;
 using TuningLibrary.BL.Entities.Branding;
-using TuningLibrary.BL.Entities.Manufacture;
-using TuningLibrary.BL.Entities.Discount;
 using TuningLibrary.BL.Entities.Portal;
-using TuningLibrary.BL.Entities.Section;
-using TuningLibrary.BL.Entities.Activation;
-using TuningLibrary.BL.Entities.Escrow;
-using TuningLibrary.BL.Entities.Login;
-using TuningLibrary.BL.Entities.Transfer;
-using TuningLibrary.BL.Entities.SwapTable;
-using TuningLibrary.BL.Entities.BundleTable;
 
-using KellermanSoftware.WindowsPlayNotification;
 
-using ASMv4TCP.Defines;
 
-using DeviceManager.WPF.Entities.EezBoostVoltageBoost;
 using DeviceManager.WPF.Entities.SetupTable;
-using DeviceManager.WPF.Entities.Device;
-using DeviceManager.WPF.Entities.MapEditor;
-using DeviceManager.WPF.Entities.Trace;
-using DeviceManager.WPF.Entities.RawTrace;
-using DeviceManager.WPF.Entities.TransAm;
-using DeviceManager.WPF.Entities.ReadTable;
-using DeviceManager.WPF.Packets.Mapping;
-using DeviceManager.WPF.Packets.Upload;
-using DeviceManager.WPF.Packets.SetupTable;
-using DeviceManager.WPF.Packets.Upgrade;
-using DeviceManager.WPF.Packets.Table;
-using DeviceManager.WPF.Packets.Transmission;
-using DeviceManager.WPF.Extensions;
 using DeviceManager.WPF.Methods;
 using DeviceManager.WPF.ViewModel;
 using DeviceManager.WPF.Controls.Login;
 using DeviceManager.WPF.Controls.Confirmation;
-using DeviceManager.WPF.Entities.Mapping;
 using DeviceManager.WPF.Controls.DispatchControl;
 
 #endregion

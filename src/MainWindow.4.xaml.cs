@@ -11,20 +11,15 @@ using TuningLibrary.BL;
 using TuningLibrary.BL.Entities.Command;
 using TuningLibrary.BL.Entities.Portal;
 using TuningLibrary.BL.Entities.Product;
-using TuningLibrary.BL.Entities.Setup;
 using TuningLibrary.BL.Enum.Settings;
 using TuningLibrary.BL.Enum.Shared;
 using TuningLibrary.BL.Factories.ConnectionFactory;
 using TuningLibrary.BL.Methods;
-using TuningLibrary.BL.Methods.Settings;
-using TuningLibrary.BL.Methods.Shared;
 
 
 using System.Net;
 using Newtonsoft.Json;
 using TuningLibrary.BL.Entities.Security;
-using DeviceManager.WPF.Controls.Scripting.Controls;
-using TuningLibrary.BL.Entities.Activator;
 
 
 

@@ -6,32 +6,16 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using DeviceManager.WPF.Controls.Activate;
-using DeviceManager.WPF.Controls.AssignDevice;
-using DeviceManager.WPF.Controls.DispatchDevice;
-using DeviceManager.WPF.Controls.DispatchGroup;
-using DeviceManager.WPF.Controls.Firmware;
 using DeviceManager.WPF.Controls.Login;
-using DeviceManager.WPF.Folder;
-using DeviceManager.WPF.Source.Handler;
 using DeviceManager.WPF.ViewModel;
 using Microsoft.Win32;
 using TuningLibrary.BL;
-using TuningLibrary.BL.Control;
-using TuningLibrary.BL.Control.Status;
 using TuningLibrary.BL.Entities.Branding;
 using TuningLibrary.BL.Entities.Portal;
 using TuningLibrary.BL.Entities.Product;
 using TuningLibrary.BL.Factories.ConnectionFactory;
-using TuningLibrary.BL.Factories.Portal;
 using TuningLibrary.BL.Factories.Tuning;
 using TuningLibrary.BL.Methods;
-using DeviceManager.WPF.Controls.BarcodeGenerator;
-using DeviceManager.WPF.Controls.LoadActivator;
-using DeviceManager.WPF.Controls.LoadDispatch;
-using DeviceManager.WPF.Controls.Help;
-using DeviceManager.WPF.Controls.Diagnostic;
-using DeviceManager.WPF.Controls.EeziRider;
 
 
 

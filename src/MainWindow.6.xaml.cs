@@ -1,7 +1,6 @@
 namespace DeviceManager.WPF
 {
     using DeviceManager.WPF.ViewModel;
-    using Infragistics.Controls.Interactions;
     using Microsoft.VisualBasic.Devices;
     using System;
     using System.Collections.Generic;
@@ -21,7 +20,6 @@ namespace DeviceManager.WPF
     using TuningLibrary.BL.Entities.Command;
     using TuningLibrary.BL.SharedControls.Settings;
     using TuningLibrary.BL.Entities.Product;
-    using TuningLibrary.BL.SharedControls.Settings.SessionManager;
     using TuningLibrary.BL.SharedControls.TermsAndConditions;
     using Microsoft.Win32;
     using TuningLibrary.BL.Entities.ComboBoxBindItem;

@@ -16,105 +16,20 @@ using System.Windows.Threading;
 using TuningLibrary.BL.Entities.ComboBoxBindItem;
 using TuningLibrary.BL.Entities.Product;
 using TuningLibrary.Common;
-using TuningLibrary.Common.Constants;
+using DeviceManager.Common.ProductInformation;
 using TuningLibrary.Common.Enumaration;
-using WpfAnimatedGif;
 using static TuningLibrary.Common.ConvertHelper;
 
 namespace DeviceManager.WPF
 {
     public partial class MainWindow : Window
     {
-        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
-        {
-            //Save Settings   
-            if (SelectedScreenNo == 4 && productInformationHTMLEditorControl.EditorBrowser != null)
-                productInformationHTMLEditorControl.EditorBrowser.Dispose();
-
-            // Settings are saved before the connections are closed.
-            DeviceManagerSettings settings = DeviceManagerSettings.GetInstance();
-
-            settings.Save();
-
-            closeConnections();
-        }
-
-        private void Window_Closed(object sender, EventArgs e)
-        {
-            DeviceSessionLogger.Instance.Logger.Debug("MainWindow Closed");
-        }
-
         void MainWindow_OnStateChanged(object sender, EventArgs e)
         {
             resizeScreenPanelsToWindow();
         }
 
         #region Events
-
-        /// <summary>
-        /// Window_Loaded event of the MainWindow.
-        /// </summary>
-        /// <param name="sender">The source of the event.</param>
-        /// <param name="e">The <see cref="RoutedEventArgs"/> instance containing the event data.</param>
-        private void Window_Loaded(object sender, RoutedEventArgs e)
-        {
-            DeviceSessionLogger.Instance.Logger.Debug("Window_Loaded : Entering");
-            try
-            {
-                // Resize the form to the screen
-                resizeScreenPanelsToWindow();
-
-                //Initialise the form
-                initialiseForm();
-
-                // OpenMapOnStart is switched off around openFile and then back on, so openFile
-                // sees it as false while FromMapOnStart marks where the open came from. If
-                // openFile throws, the flag stays false in the settings.
-                if (DeviceManagerSettings.GetInstance().OpenMapOnStart == true)
-                {
-                    DeviceManagerSettings.GetInstance().OpenMapOnStart = false;
-                    SavePath.FromMapOnStart = true;
-                    openFile();
-                    DeviceManagerSettings.GetInstance().OpenMapOnStart = true;
-                }
-            }
-            catch (Exception ex)
-            {
-                DeviceSessionLogger.Instance.Logger.Error("Error on Window_Loaded :" + ex.Message);
-                showError(ex, ex.Message);
-            }
-            finally
-            {
-                DeviceSessionLogger.Instance.Logger.Debug("Window_Loaded : Exiting");
-            }
-        }
-
-        /// <summary>
-        /// Handles the Click event of the logoutButton control.
-        /// </summary>
-        /// <param name="sender">The source of the event.</param>
-        /// <param name="e">The <see cref="RoutedEventArgs" /> instance containing the event data.</param>
-        private void logoutButton_Click(object sender, RoutedEventArgs e)
-        {
-            DeviceSessionLogger.Instance.Logger.Debug("logoutButton_Click : Entering");
-            try
-            {
-                logout();
-                loginButton.Visibility = Visibility.Visible;
-
-                loginButtonImage.Source = null;
-                logoutButtonImage.Source = null;
-            }
-            catch (Exception ex)
-            {
-                DeviceSessionLogger.Instance.Logger.Error("Error on logout click :" + ex.Message);
-                showError(ex, ex.Message);
-            }
-            finally
-            {
-                DeviceSessionLogger.Instance.Logger.Debug("logoutButton_Click : finished");
-            }
-        }
 
         /// <summary>
         /// Handles the Click event of the ActivateButton control.
@@ -953,18 +868,6 @@ namespace DeviceManager.WPF
         }
 
         /// <summary>
-        /// Handles the Click event of the fileOpenButton control.
-        /// </summary>
-        /// <param name="sender">The source of the event.</param>
-        /// <param name="e">The <see cref="RoutedEventArgs" /> instance containing the event data.</param>
-        private void fileOpenButton_Click(object sender, RoutedEventArgs e)
-        {
-            DeviceSessionLogger.Instance.Logger.Debug("fileOpenButton_Click : entering");
-            openFile();
-            DeviceSessionLogger.Instance.Logger.Debug("fileOpenButton_Click : exiting");
-        }
-
-        /// <summary>
         /// Handles the Click event of the uploadFirmwareButton control.
         /// </summary>
         /// <param name="sender">The source of the event.</param>
@@ -1120,121 +1023,6 @@ namespace DeviceManager.WPF
             }
         }
 
-        /// <summary>
-        /// Handles the Click event of the dealerTestButton control.
-        /// </summary>
-        /// <param name="sender">The source of the event.</param>
-        /// <param name="e">The <see cref="RoutedEventArgs" /> instance containing the event data.</param>
-        private void dealerTestButton_Click(object sender, RoutedEventArgs e)
-        {
-            DeviceSessionLogger.Instance.Logger.Debug("closeScreenButton_Click : Entering");
-            try
-            {
-                // Screens may only be closed once the local file sync is at Latest; during a
-                // transfer the request is refused in both branches.
-                if (IsPortalConnectionGood() == true)
-                {
-                    if (fileLocalSync.SyncState == LocalFileSyncState.Latest)
-                    {
-                        // With no product open the user is asked to confirm; with a product open
-                        // the screens close straight away.
-                        if (ProductInfo == null)
-                        {
-                            if (MessageBox.Show(Application.Current.MainWindow, "Do you want to close the screens?", "Please note", MessageBoxButton.OKCancel, MessageBoxImage.Information) == MessageBoxResult.OK)
-                            {
-                                CloseScreens();
-                            }
-                        }
-                        else
-                        {
-                            CloseScreens();
-                        }
-                    }
-                    else
-                    {
-                        MessageBox.Show(this, "You can not close screens while uploading or downloading!", "Operation in progress", MessageBoxButton.OK, MessageBoxImage.Information);
-                    }
-                }
-                else
-                {
-                    if (fileLocalSync.SyncState == LocalFileSyncState.Latest)
-                    {
-                        // While the portal is unreachable, closing the screens also tries to
-                        // connect again.
-                        if (MessageBox.Show(this, "Please note you are not connected to the portal!\n Do you want to close the screens!", "Not connected to portal", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
-                        {
-                            CloseScreens();
-                            Connect();
-                        }
-                    }
-                    else
-                    {
-                        MessageBox.Show(this, "You can not close screens while uploading or downloading!", "Operation in progress", MessageBoxButton.OK, MessageBoxImage.Information);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                DeviceSessionLogger.Instance.Logger.Error("Error on close screen button click " + ex.Message);
-                showError(ex, ex.Message);
-            }
-            finally
-            {
-                DeviceSessionLogger.Instance.Logger.Debug("closeScreenButton_Click : Exiting");
-            }
-        }
-
-        /// <summary>
-        /// Handles the Click event of the CheckUpdate control.
-        /// </summary>
-        /// <param name="sender">The source of the event.</param>
-        /// <param name="e">The <see cref="RoutedEventArgs"/> instance containing the event data.</param>
-        private void CheckUpdate_Click(object sender, RoutedEventArgs e)
-        {
-            DeviceSessionLogger.Instance.Logger.Debug("CheckUpdate_Click : Entering");
-
-            try
-            {
-                // A new GUID is passed to each update check.
-                var updateGuid = Guid.NewGuid();
-                var updater = new Updater(DeviceSessionLogger.Instance,
-                                            SettingsApp.Default.HTTPHost,
-                                            SettingsApp.Default.AppEnvironment,
-                                            appContext.AppName,
-                                            appContext.AppName + "_v" + appContext.Version,
-                                            appContext.Version,
-                                            updateGuid.ToString(),
-                                            SavePath.ResourcesPath,
-                                            AppDomain.CurrentDomain.BaseDirectory,
-                                            "DeviceManager",
-                                            true);
-
-                // IsCheckingForUpdates is reset only when CheckForUpdates returns; an exception
-                // leaves it true.
-                IsCheckingForUpdates = true;
-
-                var updateExecuted = updater.CheckForUpdates();
-
-                IsCheckingForUpdates = false;
-
-                // A false result means no update was run, which is reported to the user as no
-                // update available.
-                if (updateExecuted == false)
-                {
-                    MessageBox.Show("There is no update available.", appContext.AppName,
-                    MessageBoxButton.OK, MessageBoxImage.Information);
-                }
-            }
-            catch (Exception ex)
-            {
-                showError(ex, "Error when checking for update.");
-            }
-            finally
-            {
-                DeviceSessionLogger.Instance.Logger.Debug("CheckUpdate_Click : Exiting");
-            }
-        }
-
         #endregion Events
 
         private void Timer_Tick(object sender, EventArgs e)
@@ -1294,56 +1082,6 @@ namespace DeviceManager.WPF
                 finally
                 {
                     setProgressStatusText("");
-                }
-            }
-        }
-
-        private async void login()
-        {
-            DeviceSessionLogger.Instance.Logger.Debug("login: Entering");
-            var loggedIn = false;
-
-            try
-            {
-                await RunCommandAsync(() => this.LoginToggle, async x => await LoginToggleAsync());
-
-                // The saved access token decides the outcome: an empty token after the login
-                // command counts as not logged in.
-                if (string.IsNullOrEmpty(DeviceManagerSettings.GetInstance().AccessToken))
-                {
-                    loginButtonImage.Source = null;
-                    logoutButtonImage.Source = null;
-                }
-                else
-                {
-                    loggedIn = true;
-
-                    BitmapImage logoutImage = new BitmapImage();
-                    logoutImage.BeginInit();
-                    logoutImage.UriSource = SavePath.GetUri(@"..\Images\logoutButton.png");
-                    logoutImage.EndInit();
-                    logoutButtonImage.Stretch = Stretch.Uniform;
-                    logoutImage.OutlineColor(Colors.White);
-                    logoutButtonImage.Source = logoutImage;
-
-                    loginButton.Visibility = Visibility.Hidden;
-                }
-            }
-            catch (Exception ex)
-            {
-                showError(ex, ex.Message);
-            }
-            finally
-            {
-                DeviceSessionLogger.Instance.Logger.Debug("LoginButton_Click : Exiting");
-
-                // The not-logged-in display is set in finally, so it also shows when the login
-                // command throws.
-                if (loggedIn == false)
-                {
-                    setLoggedInUserColor(LogInColor.Red);
-                    loggedInUserDetailsLabel.Content = "You are not logged in!";
-                    loggedInUserCompanyLabel.Content = string.Empty;
                 }
             }
         }

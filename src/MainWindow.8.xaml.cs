@@ -19,18 +19,6 @@ using Newtonsoft.Json.Converters;
 
 
 using TuningLibrary.BL.Entities;
-using TuningLibrary.BL.Properties;
-using TuningLibrary.BL.Authentication;
-using TuningLibrary.BL.ComboBoxBinding.RoleTypeBinding;
-using TuningLibrary.BL.ComboBoxBinding.TaskTypeBinding;
-using TuningLibrary.BL.ComboBoxBinding.PartnerBinding;
-using TuningLibrary.BL.ComboBoxBinding.AmendmentTypeBinding;
-using TuningLibrary.BL.ComboBoxBinding.AmendmentReasonBinding;
-using TuningLibrary.BL.ComboBoxBinding.ManufacturerBrandBinding;
-using TuningLibrary.BL.ComboBoxBinding.VehicleModelBinding;
-using TuningLibrary.BL.ComboBoxBinding.VehicleEngineBinding;
-using TuningLibrary.BL.ComboBoxBinding.VehiclePresetBinding;
-using TuningLibrary.BL.ComboBoxBinding.PartListBinding;
 using TuningLibrary.SessionManager;
 using DeviceManager.WPF.Controllers;
 using DeviceManager.WPF.View;
@@ -49,8 +37,8 @@ namespace DeviceManager.WPF
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Callers cannot await this method. It fills the newProductInfo field, and
-        /// UpdateConnectedDeviceStatus later reads the hardware release ID from it.
+        /// Callers cannot await this method. It fills the newProductInfo field before the
+        /// device's details load.
         /// </summary>
         private async void LoadData(byte[] deviceSetupData, Action onSuccess, string successMessage)
         {
@@ -126,44 +114,6 @@ namespace DeviceManager.WPF
             {
                 this.mainView.ProductInfo = newProductInfo;
                 this.mainView.LoadConnectedDeviceDetails(deviceSetupData);
-            }
-        }
-
-        /// <summary>
-        /// hardwareReleaseTypeList must hold an entry for CalculatedHardwareReleaseID, because Find
-        /// returns null otherwise and reading Description throws. The offline-map label set first
-        /// is overwritten when the controller panel is visible.
-        /// </summary>
-        private void UpdateConnectedDeviceStatus(byte[] data)
-        {
-            if (this.mainView.connectionFactory.IsSerial)
-            {
-                this.mainView.connectionStatusLabel.Content = "Device connected: " + hardwareReleaseTypeList.Find(h => h.ID == newProductInfo.CalculatedHardwareReleaseID).Description + " on " + this.mainView.connectionFactory.SerialPort.PortName + " (Offline Map Opened)";
-            }
-            else
-            {
-                this.mainView.connectionStatusLabel.Content = "Device connected: " + hardwareReleaseTypeList.Find(h => h.ID == newProductInfo.CalculatedHardwareReleaseID).Description + " on 192.168.4.1 (Offline Map Opened)";
-            }
-            if (this.mainView.deviceControllerPanel.IsVisible)
-            {
-                this.mainView.ProductInfo = newProductInfo;
-                if (this.mainView.connectionFactory.IsSerial)
-                {
-                    this.mainView.connectionStatusLabel.Content = "Device connected: " + hardwareReleaseTypeList.Find(h => h.ID == newProductInfo.CalculatedHardwareReleaseID).Description + " on " + this.mainView.connectionFactory.SerialPort.PortName;
-                }
-                else
-                {
-                    this.mainView.connectionStatusLabel.Content = "Device connected: " + hardwareReleaseTypeList.Find(h => h.ID == newProductInfo.CalculatedHardwareReleaseID).Description + " on 192.168.4.1";
-                }
-                // A non-null array needs at least 10 bytes. Null data takes the second branch.
-                if (data != null && data[9] == 250)
-                {
-                    this.mainView.ShowUploadDownloadConfirm(true, false, true);
-                }
-                else
-                {
-                    this.mainView.ShowUploadDownloadConfirm(false, false, true);
-                }
             }
         }
     }
