@@ -524,12 +524,12 @@ namespace DeviceManager.WPF
         if (this.SessionMember != null)
           if (this.SessionMember.MemberTypeID == 5)
           {
-            string title = "Confrimation";
-            string message = "You are about to dispatch the current group devices to TalvaTra. Please ensure that all devices (Total devices: " + SessionManGroupData.DeviceSerialNumbers.Count.ToString() + ") are present in the box and that the printed sheets corresponds with the devices in the box. Are you sure you want to continue?";
-            new Controls.Confirmation.Confirmation(title, message, this.SendManufacturerDispatchGroup)
+            // The dispatch window holds the same confirmation, and chooses where the group goes.
+            dispatchWindow = new Controls.DispatchControl.DispatchControl(this.SendManufacturerDispatchGroup, ApplicationBranding.CustomerCode, SessionManGroupData.DeviceSerialNumbers.Count)
             {
               Owner = this
-            }.ShowDialog();
+            };
+            dispatchWindow.ShowDialog();
           }
     }
   }

@@ -1,7 +1,6 @@
 #region Includes
 
 using System;
-using System.Data;
 using System.Threading;
 using System.Net.Http;
 using System.Windows;
@@ -56,10 +55,12 @@ namespace DeviceManager.WPF
         /// Shows the wait panel, prints the dispatch list for SessionManGroupData, and only then
         /// starts a background worker to mark the group dispatched on the portal.
         /// </summary>
-        private void SendManufacturerDispatchGroup()
+        private void SendManufacturerDispatchGroup(string dealerEmailAddress, bool toDealer)
         {
             try
             {
+                this.dispatchDestination = toDealer ? dealerEmailAddress.Trim() : "";
+
                 #region Backgroundworker Started
 
                 Dispatcher.Invoke(new Action(() =>
@@ -187,6 +188,8 @@ namespace DeviceManager.WPF
                     //Make the request data
                     dynamic requestData = new ExpandoObject();
                     requestData.memberID = this.SessionMember.MemberID;
+                    // "" sends the group to the manufacturer, an e-mail address to that dealer.
+                    requestData.dealerEmailAddress = this.dispatchDestination;
                     // The version string is built by plain concatenation, so ChangeSetNo and
                     // DevelopmentNo are joined with no separator. For example, 12 and 3 give
                     // "V<release>.123".

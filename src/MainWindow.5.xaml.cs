@@ -723,7 +723,7 @@ namespace DeviceManager.WPF
                 // Each sensor takes one byte in a fixed order, from RPM at index 0 to the error
                 // code at index 14. The order must match the indices used in
                 // ProcessTableLimitDataSet so that each value lines up with its panel.
-                if (data.Length >= 14)
+                if (data.Length >= 15)
                 {
                     // RPM arrives in units of 100, so a byte of 35 shows as 3500 RPM. The largest
                     // value one byte can carry is 255, which shows as 25500.
@@ -743,9 +743,6 @@ namespace DeviceManager.WPF
                     ApplicationDataViewModel.DownSwitch = Convert.ToInt32(data[11]);
                     ApplicationDataViewModel.UpSwitch = Convert.ToInt32(data[12]);
                     ApplicationDataViewModel.PedalTPS = Convert.ToInt32(data[13]);
-                    // Reads data[14], so a buffer of exactly 14 bytes passes the length check
-                    // above yet throws IndexOutOfRangeException here. The catch below then logs
-                    // it, and the UI update that follows is skipped.
                     ApplicationDataViewModel.ErrorCode = Convert.ToInt32(data[14]);
 
                     // The view-model fields are set on the calling thread, but the label and image

@@ -562,6 +562,10 @@ namespace DeviceManager.WPF
                 this.UpdateThread = new Thread(this.StartCheckForUpdate);
                 this.UpdateThread.IsBackground = true;
                 this.UpdateThread.Start();
+
+                var portalStatusTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+                portalStatusTimer.Tick += this.Timer_Tick;
+                portalStatusTimer.Start();
             }
             catch (Exception ex)
             {
@@ -609,6 +613,7 @@ namespace DeviceManager.WPF
         {
             try
             {
+                ClosingApplication = true;
                 SaveWindowsSettings();
                 if (this.connectionFactory != null)
                 {
@@ -755,7 +760,7 @@ namespace DeviceManager.WPF
         {
             try
             {
-                string rootDirURL = "https://portal.example/Portal/brand/";
+                string rootDirURL = ApplicationBranding.PortalURL + "/Portal/brand/";
                 string downloadPath = null;
                 string downloadMatch = null;
                 string compareMatch = null;

@@ -96,6 +96,8 @@ namespace DeviceManager.WPF
             string connected = "Connected. Reading Device!";
             string notConnected = "Not Connected";
 
+            Dispatcher.Invoke(new Action(() =>
+            {
             switch (condition)
             {
                 case "connected":
@@ -148,6 +150,7 @@ namespace DeviceManager.WPF
                 default:
                     break;
             }
+            }));
         }
 
         /// <summary>
@@ -676,6 +679,12 @@ namespace DeviceManager.WPF
                         else
                         {
                             result = connectionFactory.StartTest(72);
+                        }
+
+                        readFlag = true;
+                        if (!readTelemBackground.IsBusy)
+                        {
+                            readTelemBackground.RunWorkerAsync();
                         }
                     }
                 }

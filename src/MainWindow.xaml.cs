@@ -715,6 +715,8 @@ namespace DeviceManager.WPF
                 // The poll error budget starts full for each new connection.
                 PollCounter = Convert.ToInt32(ConfigurationMethods.RetrieveSettings("MaxPollErrorCount", TypeCode.Int32));
                 HardwareReleaseTypeList hardwareReleaseTypeList = TuningFactory.ListHardwareReleaseTypes(ApplicationBranding.CustomerCode);
+                this.newProductInfo = newProductInfo;
+                displayConnectedDevice(newProductInfo, showOnlyDeviceInfo, hardwareReleaseTypeList);
 
                 this.Dispatcher.Invoke(new Action(() =>
                 {
