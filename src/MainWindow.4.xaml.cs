@@ -322,6 +322,16 @@ namespace DeviceManager.WPF
                     return;
                 }
 
+                // With no device connected the map is shown offline; the device that connects next
+                // is asked what to do with it.
+                if (connectionFactory == null)
+                {
+                    ProcessMapDetails(null, SetupTableData);
+                    isMapOpenedOffline = true;
+                    PauseDeviceConnectionThread = false;
+                    return;
+                }
+
                 // The buffer is one byte longer than the file so a leading command byte fits in
                 // front. Every file byte moves up one place, so file byte 1792 sits at index 1793.
                 byte[] processData = new byte[SetupTableData.Length + 1];

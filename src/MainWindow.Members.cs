@@ -177,12 +177,14 @@ namespace DeviceManager.WPF
             });
         }
 
+        /// <summary>Ends every command's run and offers the read button again.</summary>
         private void clearButtonClicks()
         {
             lock (runningCommands)
             {
                 runningCommands.Clear();
             }
+            setReadMapVersionState(true);
         }
 
         private Task ActivationToggleAsync()

@@ -552,7 +552,8 @@ namespace DeviceManager.WPF
                                             // decides whether the saved port lock may be released.
                                             lastActiveConnectionTime = System.DateTime.Now;
 
-                                            if (testerTabPage.Visibility == Visibility.Visible)
+                                            // The tab belongs to the UI thread, so its visibility is read there.
+                                            if ((Visibility)this.Dispatcher.Invoke(new Func<Visibility>(() => testerTabPage.Visibility)) == Visibility.Visible)
                                             {
                                                 // The poll error budget is refilled from
                                                 // MaxPollErrorCount only after a good read while the
