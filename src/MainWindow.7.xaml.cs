@@ -348,8 +348,7 @@ namespace DeviceManager.WPF
                                 }
 
                                 MessageBox.Show(Application.Current.MainWindow, "The program number differs. The current open map will be auto saved and the new settings be loaded.", "Program number differs", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                                ProductInfo = newProductInfo;
-                                LoadConnectedDeviceDetails(deviceSetupData);
+                                LoadData(deviceSetupData, null, null);
                             }));
                             return;
                         }
@@ -373,8 +372,7 @@ namespace DeviceManager.WPF
                 // differs: the new device replaces ProductInfo and its setup data is loaded.
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    ProductInfo = newProductInfo;
-                    LoadConnectedDeviceDetails(deviceSetupData);
+                    LoadData(deviceSetupData, null, null);
                 }));
                 return;
             }
@@ -390,8 +388,7 @@ namespace DeviceManager.WPF
                     ConnectionForm = null;
                 }
 
-                ProductInfo = newProductInfo;
-                LoadConnectedDeviceDetails(deviceSetupData);
+                LoadData(deviceSetupData, null, null);
             }));
         }
 
