@@ -677,19 +677,13 @@ namespace DeviceManager.WPF
                         {
                             result = connectionFactory.StartTest(72);
                         }
-
-                        readFlag = true;
-                        if (!readTelemBackground.IsBusy)
-                        {
-                            readTelemBackground.RunWorkerAsync();
-                        }
                     }
                 }
                 else
                 {
-                    // Clearing readFlag asks the background telemetry reader to stop; the loop
-                    // below waits on the UI thread, one second at a time, until it is no longer
-                    // busy.
+                    // Clearing readFlag ends the test mode's reading; the loop below waits on the
+                    // UI thread, one second at a time, while the telemetry worker is busy. Live
+                    // values in test mode come from the connection loop, so it is idle here.
                     readFlag = false;
 
                     this.Dispatcher.Invoke((Delegate)(new Action(() =>

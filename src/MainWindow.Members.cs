@@ -70,7 +70,6 @@ namespace DeviceManager.WPF
         /// <summary>Where the dispatch window sends the group: a dealer's e-mail address, or "" for the manufacturer.</summary>
         private string dispatchDestination = "";
 
-        private BackgroundWorker telemetryWorker;
         private readonly HashSet<string> runningCommands = new HashSet<string>();
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -103,30 +102,11 @@ namespace DeviceManager.WPF
         public bool UploadToggle => IsRunning(nameof(UploadToggle));
         public bool PrintBarcodeToggle => IsRunning(nameof(PrintBarcodeToggle));
 
-        /// <summary>The worker that reads live values while readFlag is set in eeziRider test mode.</summary>
-        private BackgroundWorker readTelemBackground
-        {
-            get
-            {
-                if (telemetryWorker == null)
-                {
-                    telemetryWorker = new BackgroundWorker();
-                    telemetryWorker.DoWork += (obj, e) =>
-                    {
-                        while (readFlag && connectionFactory != null)
-                        {
-                            byte[] data = connectionFactory.ReadRealTimeTable(15);
-                            if (data != null && data.Length > 0)
-                            {
-                                ProcessRealTimeData(data);
-                            }
-                            Thread.Sleep(500);
-                        }
-                    };
-                }
-                return telemetryWorker;
-            }
-        }
+        /// <summary>
+        /// The test mode's telemetry worker, which the test-mode cancel waits on; nothing starts it,
+        /// as live values in test mode come from the connection loop while the tester tab shows.
+        /// </summary>
+        private readonly BackgroundWorker readTelemBackground = new BackgroundWorker();
 
         #endregion
 
