@@ -397,7 +397,7 @@ namespace DeviceManager.WPF
             codeSpaceErasedLabel.Content = "";
         }
 
-        /// <summary>One check of the portal; unreachable shows the portal offline.</summary>
+        /// <summary>One check of the portal; unreachable shows the portal offline, reachable the connection's own state.</summary>
         private void CheckInternetConnection()
         {
             try
@@ -407,6 +407,7 @@ namespace DeviceManager.WPF
                 using (request.GetResponse())
                 {
                 }
+                SetConnectionImage(DeviceConnectionLive ? "connected" : "disconnected");
             }
             catch (Exception ex)
             {
