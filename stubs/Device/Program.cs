@@ -80,9 +80,9 @@ byte[] Answer(byte[] request)
             testStarted = clock.Elapsed;
             return new[] { request[1] };
         case 0x07:
-            if (request[1] == 0)
+            if (BinaryPrimitives.ReadInt32LittleEndian(request.AsSpan(1)) == 0)
                 firmware.Clear();
-            firmware.AddRange(request.Skip(2));
+            firmware.AddRange(request.Skip(5));
             return new byte[] { 0x07 };
         case 0x08:
             var sum = new byte[4];

@@ -10,7 +10,8 @@
 //   0x04            hardware status    -> eeziRider word (4), ELX word (4), ELIU ok (1), hardware (8), little-endian
 //   0x05            respond code       -> one byte
 //   0x06 t          start test t       -> t
-//   0x07 i data     firmware block i   -> 0x07 once stored (block 0 starts a new image)
+//   0x07 i data     firmware block i   -> 0x07 once stored (i a 4-byte little-endian word; block 0
+//                                         starts a new image)
 //   0x08            firmware checksum  -> the sum of the image's bytes (4, little-endian)
 //   0x09            volatility SPARAM  -> 0x09
 //   0x0A            parameter values   -> TuneFile (8), VariantFile (8), little-endian
@@ -180,7 +181,7 @@ namespace TuningLibrary.BL.Factories.ConnectionFactory
             for (int block = 0; block * FirmwareBlockSize < image.Length; block++)
             {
                 byte[] data = image.Skip(block * FirmwareBlockSize).Take(FirmwareBlockSize).ToArray();
-                byte[] reply = Exchange(new byte[] { 0x07, (byte)block }.Concat(data).ToArray());
+                byte[] reply = Exchange(new byte[] { 0x07 }.Concat(BitConverter.GetBytes(block)).Concat(data).ToArray());
                 if (reply == null || reply.Length == 0)
                 {
                     return (int)UploadError.ConnectionFailure;
