@@ -384,7 +384,7 @@ namespace DeviceManager.WPF
             ApplicationDataViewModel.ErrorCode = 0;
         }
 
-        /// <summary>Empties what ProcessProductDetails, ProcessSetupTable and SetScreenAccess fill.</summary>
+        /// <summary>Empties what ProcessProductDetails, ProcessSetupTable and SetScreenAccess fill, and drops the held setup table.</summary>
         private void ClearControlsToDefaults()
         {
             foreach (TextBox textBox in new[] { deviceSerialNumberTextBox, boardSerialNumberTextBox, hardwareReleaseTextBox, productReleaseTextBox, creditsTextBox, programRestrictionTextBox, productNumberTextBox, programNumberTextBox, versionTextBox, brandCodeTextBox, deviceHardwareStatusTextBox, flashMemoryTextBox, deviceStatusTextBox, batchNoTextBox, boardDateTextBox })
@@ -395,6 +395,7 @@ namespace DeviceManager.WPF
             bootloaderLabel.Visibility = Visibility.Hidden;
             codeSpaceErasedLabel.Visibility = Visibility.Collapsed;
             codeSpaceErasedLabel.Content = "";
+            SetupTableData = null;
         }
 
         /// <summary>One check of the portal; unreachable shows the portal offline, reachable the connection's own state.</summary>
