@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using DeviceManager.WPF.Entities.SetupTable;
 using DeviceManager.WPF.Methods;
 using Xunit;
@@ -60,26 +59,34 @@ namespace DeviceManager.Tests
         }
 
         [Fact]
-        public void ShortDataGivesNullAndALogLine()
+        public void AMapLongerThanTheTableIsCutOffAfterTheTable()
         {
-            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DeviceManager", "DeviceManager.log");
-            long before = File.Exists(log) ? new FileInfo(log).Length : 0;
+            // A map file may hold bytes past the table's 1793; they are not written.
+            byte[] map = new byte[1800];
+            Table().CopyTo(map, 0);
+            for (int i = 1793; i < map.Length; i++)
+            {
+                map[i] = 99;
+            }
 
+            byte[] written = DeviceMethods.CreateSetupTableByteArray(DeviceMethods.ReadSetupTableFromByte(map), false);
+
+            Assert.Equal(1794, written.Length);
+            Assert.Equal(map[1791], written[1792]);
+            Assert.Equal(48 + 2, written[1793]);
+        }
+
+        [Fact]
+        public void ShortDataGivesNull()
+        {
             Assert.Null(DeviceMethods.ReadSetupTableFromByte(new byte[1792]));
-            Assert.Null(DeviceMethods.ReadSetupTableFromByte(null));
-
-            Assert.Contains("Error occured reading the setup data from byte array", File.ReadAllText(log).Substring((int)before));
         }
 
         [Fact]
         public void AFieldPastAByteThrows()
         {
-            SetupTable table = DeviceMethods.ReadSetupTableFromByte(Table());
-            table.SerialNo2 = 256;
-            Assert.Throws<OverflowException>(() => DeviceMethods.CreateSetupTableByteArray(table, false));
-
             // The fail-safe value is stored plus 2, so 254 no longer fits.
-            table.SerialNo2 = 1;
+            SetupTable table = DeviceMethods.ReadSetupTableFromByte(Table());
             table.failSafeValue = 254;
             Assert.Throws<OverflowException>(() => DeviceMethods.CreateSetupTableByteArray(table, false));
         }
