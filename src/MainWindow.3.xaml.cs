@@ -167,6 +167,13 @@ namespace DeviceManager.WPF
             {
                 #region Exception
 
+                Dispatcher.Invoke(new Action(() =>
+                {
+                    MessageBox.Show(Application.Current.MainWindow, "An error occured dispatching the group.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+
+                    this.loadingPleaseWaitPanel.Visibility = Visibility.Collapsed;
+                }));
+
                 TuningFactory.LogError("An error occured dispatching the device. Error: " + ex.ToString());
 
                 #endregion
@@ -452,15 +459,13 @@ namespace DeviceManager.WPF
                     }));
 
                     #endregion
-
-                    // The connection thread is resumed here, and also in the catch below. If
-                    // connectionFactory is null, this block is skipped and
-                    // PauseDeviceConnectionThread stays true after the pause set by
-                    // DeviceOnlyGraphsSave.
-                    this.PauseDeviceConnectionThread = false;
                     
                     #endregion
                 }
+
+                // The connection thread is resumed here, and also in the catch below, whether or
+                // not there was a connection to save to.
+                this.PauseDeviceConnectionThread = false;
             }
             catch (System.Exception ex)
             {

@@ -235,8 +235,8 @@ namespace DeviceManager.WPF
         public void OpenUnitFile()
         {
             LoadCompleted = false;
-            // Polling stays paused while a file is chosen. On cancel it resumes here. For an
-            // accepted file, FlashMaphWrite resumes it when the write ends.
+            // Polling stays paused while a file is chosen. On cancel or a refused file it resumes
+            // here. For an accepted file, FlashMaphWrite resumes it when the write ends.
             PauseDeviceConnectionThread = true;
 
             try
@@ -272,6 +272,7 @@ namespace DeviceManager.WPF
                     else
                     {
                         MessageBox.Show(Application.Current.MainWindow, "Invalid file selected file. Please try again.", "Invalid File", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        PauseDeviceConnectionThread = false;
                     }
 
                 }
@@ -319,6 +320,7 @@ namespace DeviceManager.WPF
                 if (SetupTableData.Length < 1793)
                 {
                     MessageBox.Show(Application.Current.MainWindow, "The map file is not compatible with the device manager! Please try another file.", "Not compatible", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    PauseDeviceConnectionThread = false;
                     return;
                 }
 
@@ -342,8 +344,8 @@ namespace DeviceManager.WPF
                 processData[0] = 251;
                 // The shifted copy of file byte 1792 is replaced by its value plus 2. For example,
                 // 0x10 in the file is sent as 0x12. For 254 or 255 the sum is over 255, so
-                // Convert.ToByte throws OverflowException. The outer catch then shows the error
-                // and nothing is written.
+                // Convert.ToByte throws OverflowException. The outer catch then shows the error,
+                // nothing is written and polling resumes.
                 processData[1793] = Convert.ToByte(SetupTableData[1792] + 2);
 
                 if (processData != null)
@@ -394,6 +396,7 @@ namespace DeviceManager.WPF
             catch (Exception e)
             {
                 activatorMapLoaded = false;
+                PauseDeviceConnectionThread = false;
                 MessageBox.Show(Application.Current.MainWindow, "An error occured reading and processing the selected map file.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                 TuningLibrary.BL.Factories.Tuning.TuningFactory.LogError("An error occured reading and processing the selected map file. Error: " + e.ToString());
             }
@@ -422,9 +425,8 @@ namespace DeviceManager.WPF
                 // OpenMapOfflineOperation.
                 if (requestCheck != null && requestCheck.Length > 0 && (requestCheck[0] == writeCommand.CommandData[0]))
                 {
-                    // Everything in this block runs on the UI thread. That includes the one-second
-                    // sleep and the setup-table read, so the window does not respond until both
-                    // finish.
+                    // The one-second sleep and the setup-table read run on this worker, between
+                    // the two UI-thread blocks, so the window keeps responding while they wait.
                     this.Dispatcher.Invoke(new Action(() =>
                     {
 
@@ -432,10 +434,13 @@ namespace DeviceManager.WPF
                         statusLabel.Content = "Save was successful.";
 
                         commands.Clear();
+                    }));
 
-                        System.Threading.Thread.Sleep(1000);
+                    System.Threading.Thread.Sleep(1000);
 
-                        byte[] deviceNewSetupData = connectionFactory.ReadSetupDataTable();
+                    byte[] deviceNewSetupData = connectionFactory.ReadSetupDataTable();
+                    this.Dispatcher.Invoke(new Action(() =>
+                    {
                         if (deviceNewSetupData != null && deviceNewSetupData.Length > 0)
                         {
                             // This call is already on the UI thread, so the nested Invoke runs at

@@ -336,12 +336,11 @@ namespace DeviceManager.WPF
                                deviceStatusTextBox.Text = ConnectedDeviceDetails.DeviceStatusType.Description;
                                batchNoTextBox.Text = ConnectedDeviceDetails.BatchNo.ToString();
 
-                               // BoardDate is shown by splitting its digits into "xx/yy" form, so
-                               // 1219 becomes "12/19". A value with fewer than four digits makes
-                               // Substring throw, and the catch below then logs the error.
+                               // BoardDate is shown by splitting its four digits into "xx/yy" form,
+                               // so 1219 becomes "12/19" and 919 (its leading zero lost) "09/19".
                                if (ConnectedDeviceDetails.BoardDate > 0)
                                {
-                                   boardDateTextBox.Text = ConnectedDeviceDetails.BoardDate.ToString().Substring(0, 2) + "/" + ConnectedDeviceDetails.BoardDate.ToString().Substring(2, 2);
+                                   boardDateTextBox.Text = ConnectedDeviceDetails.BoardDate.ToString("0000").Substring(0, 2) + "/" + ConnectedDeviceDetails.BoardDate.ToString("0000").Substring(2, 2);
                                }
                                else
                                {

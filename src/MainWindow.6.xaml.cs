@@ -392,7 +392,7 @@ namespace DeviceManager.WPF
 
                 if (Convert.ToBoolean(ConfigurationMethods.RetrieveSettings("MemoryWarningAccepted", TypeCode.Boolean)) == false)
                 {
-                    ulong getPhysicalMemory = ((ulong)new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory / 1024 / 1024);
+                    ulong getPhysicalMemory = ((ulong)new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory / 1024 / 1024);
                     if (getPhysicalMemory <= (ulong)2048)
                     {
                         MessageBox.Show(Application.Current.MainWindow, "Please note that your computer has less than 2048MB of memory. Please note that some features might not work properly.", "Low Memory", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -773,7 +773,7 @@ namespace DeviceManager.WPF
                     if (getRootDirs.Contains("/" + ApplicationBranding.TunerName))
                     {
                         List<string> getCorrectDir = SharedDeviceMethods.ListDirectoryFolders(rootDirURL + ApplicationBranding.TunerName, false);
-                        getCorrectDir = getCorrectDir.FindAll(x => x.Contains(".zip"));
+                        getCorrectDir = getCorrectDir?.FindAll(x => x.Contains(".zip"));
                         if (getCorrectDir != null && getCorrectDir.Count > 0)
                         {
                             downloadMatch = getCorrectDir.LastOrDefault(s => s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion));

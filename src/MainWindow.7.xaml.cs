@@ -327,10 +327,10 @@ namespace DeviceManager.WPF
                 if (deviceControllerPanel.IsVisible && ProductInfo != null)
                 {
                     // The serial string joins the four parts from index 3 down to 0 in decimal
-                    // with no separator, so parts 1,23,4,5 and 12,3,4,5 both give "12345". The
-                    // comparison below depends only on string equality.
-                    var newSerialNumber = newProductInfo.DeviceSerialNumber3.ToString() + newProductInfo.DeviceSerialNumber2.ToString() + newProductInfo.DeviceSerialNumber1.ToString() + newProductInfo.DeviceSerialNumber0.ToString();
-                    var currentSerialNumber = ProductInfo.DeviceSerialNumber3.ToString() + ProductInfo.DeviceSerialNumber2.ToString() + ProductInfo.DeviceSerialNumber1.ToString() + ProductInfo.DeviceSerialNumber0.ToString();
+                    // with a dot between them, so parts 1,23,4,5 give "1.23.4.5" and 12,3,4,5
+                    // give "12.3.4.5". The comparison below depends only on string equality.
+                    var newSerialNumber = newProductInfo.DeviceSerialNumber3.ToString() + "." + newProductInfo.DeviceSerialNumber2.ToString() + "." + newProductInfo.DeviceSerialNumber1.ToString() + "." + newProductInfo.DeviceSerialNumber0.ToString();
+                    var currentSerialNumber = ProductInfo.DeviceSerialNumber3.ToString() + "." + ProductInfo.DeviceSerialNumber2.ToString() + "." + ProductInfo.DeviceSerialNumber1.ToString() + "." + ProductInfo.DeviceSerialNumber0.ToString();
 
                     if (newSerialNumber == currentSerialNumber)
                     {
@@ -611,9 +611,8 @@ namespace DeviceManager.WPF
                                             DialogText = "Error contacting the ECU, Please wait!...";
                                         })));
 
-                                        // Six consecutive failed reads show two error boxes and
-                                        // close the main window. The loop does not break here, so
-                                        // polling goes on until count runs out.
+                                        // Six consecutive failed reads show two error boxes,
+                                        // close the main window and end the polling.
                                         if (errorCounter > 5)
                                         {
                                             this.Dispatcher.Invoke((Delegate)(new Action(() =>
@@ -622,16 +621,18 @@ namespace DeviceManager.WPF
                                                 MessageBox.Show("Autotune Error contacting the ECU", "Equipment Error", MessageBoxButton.OK, MessageBoxImage.Error);
                                                 this.Close();
                                             })));
+                                            break;
                                         }
                                     }
 
-                                    // An exception skips this decrement, so a poll that throws
-                                    // does not count against the 50 polls.
+                                    // A poll that throws counts against the 50 polls as well,
+                                    // in the catch below.
                                     count--;
                                 }
                                 catch (Exception ex)
                                 {
                                     DeviceSessionLogger.Instance.Logger.Error("Error waiting for capturing process. ", ex);
+                                    count--;
                                 }
                             }
 
@@ -681,9 +682,10 @@ namespace DeviceManager.WPF
                 }
                 else
                 {
-                    // Clearing readFlag ends the test mode's reading; the loop below waits on the
-                    // UI thread, one second at a time, while the telemetry worker is busy. Live
-                    // values in test mode come from the connection loop, so it is idle here.
+                    // Clearing readFlag ends the test mode's reading; the loop below awaits one
+                    // second at a time, so the UI thread stays free to complete the telemetry
+                    // worker. Live values in test mode come from the connection loop, so it is
+                    // idle here.
                     readFlag = false;
 
                     this.Dispatcher.Invoke((Delegate)(new Action(() =>
@@ -693,7 +695,7 @@ namespace DeviceManager.WPF
 
                     while (readTelemBackground.IsBusy == true)  //Stand Alone Background thread is busy
                     {
-                        Thread.Sleep(1000);
+                        await Task.Delay(1000);
                     }
                     
                     this.Dispatcher.Invoke((Delegate)(new Action(() =>
@@ -926,12 +928,9 @@ namespace DeviceManager.WPF
                             else
                             {
                                 setProgressStatusText("Failed Firmware Upgrade!");
-                                // The failure box is shown from a background task next to the
-                                // showError call, so two messages may appear.
-                                Task.Run(() =>
-                                {
-                                    MessageBox.Show(Application.Current.MainWindow, "Upgrading the firmware failed", "Failed Upgrading the firmware", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                                });
+                                // The failure box is shown before the showError call, so two
+                                // messages appear.
+                                MessageBox.Show(Application.Current.MainWindow, "Upgrading the firmware failed", "Failed Upgrading the firmware", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                                 showError(null, "Firmware upgrading has failed");
                             }
                         }
@@ -1045,9 +1044,9 @@ namespace DeviceManager.WPF
             if (fileLocalSync.SyncState == LocalFileSyncState.Latest && File.Exists(synchPath))
             {
                 DeviceSessionLogger.Instance.Logger.Info("Local copy of map found!");
+                var cursor = this.Cursor;
                 try
                 {
-                    var cursor = this.Cursor;
                     this.Cursor = System.Windows.Input.Cursors.Wait;
                     setProgressStatusText("Connecting to Device...");
                     var unitTypeChanged = false;
@@ -1069,10 +1068,6 @@ namespace DeviceManager.WPF
                         ProductInfo = productInfoAndStatus.Item1;
                         ECUStatusWrapper = productInfoAndStatus.Item2;
                     }
-
-                    // The cursor is restored only on success; after an exception it stays as the
-                    // wait cursor.
-                    this.Cursor = cursor;
                 }
                 catch (Exception ex)
                 {
@@ -1081,6 +1076,8 @@ namespace DeviceManager.WPF
                 }
                 finally
                 {
+                    // The cursor is restored after an exception as well as on success.
+                    this.Cursor = cursor;
                     setProgressStatusText("");
                 }
             }

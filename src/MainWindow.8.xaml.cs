@@ -97,8 +97,9 @@ namespace DeviceManager.WPF
                     return;
                 }
 
-                if (variance.IsVarianceChanged && !variance.IsConflictSolved)
+                if (variance.IsVarianceChanged)
                 {
+                    // A changed variance loads the details whether or not its conflict is solved.
                     // The form is closed and cleared before details load, so a later check finds
                     // it null and does not close it twice.
                     if (this.mainView.ConnectionForm != null)

@@ -255,8 +255,10 @@ namespace DeviceManager.WPF
                                                 }));
 
                                                 // Setting this flag makes the connection thread stop
-                                                // on its next pass instead of scanning again.
+                                                // on its next pass instead of scanning again. The
+                                                // refused device's port is closed.
                                                 BreakOutOfConnectionLoop = true;
+                                                cf.Disconnect();
                                                 SetConnectionImage("disconnected");
 
                                                 // With a version mismatch, the scan moves on to the
@@ -281,6 +283,13 @@ namespace DeviceManager.WPF
                                                         {
                                                             System.Windows.MessageBox.Show("The device is blacklisted. Perform blacklist operation here if the values is not yet blanked out. Set red label to indicate the device is BL");
                                                         }));
+
+                                                        // A blacklisted device is not opened: as with a
+                                                        // refused version, its port is closed and the
+                                                        // connection thread stops on its next pass.
+                                                        BreakOutOfConnectionLoop = true;
+                                                        cf.Disconnect();
+                                                        continue;
                                                     }
                                                     else if (ConnectedDeviceDetails.ForceAllowClassification)
                                                     {
@@ -893,7 +902,7 @@ namespace DeviceManager.WPF
                 }
                 else
                 {
-                    System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "An error occured loading the new data to the PC. Please reconnect the device and try again.", "Error", MessageBoxButton.YesNoCancel, MessageBoxImage.Error);
+                    System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "An error occured loading the new data to the PC. Please reconnect the device and try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             catch (Exception ex)
@@ -929,10 +938,12 @@ namespace DeviceManager.WPF
                     Product newProductTable = ProductInfo;
 
                     // A different product release stops the download completely. A different
-                    // program number only asks the user to confirm.
+                    // program number only asks the user to confirm. Either way of stopping resumes
+                    // polling.
                     if (currentDeviceProduct.ProductReleaseID != newProductTable.ProductReleaseID)
                     {
                         System.Windows.MessageBox.Show(Application.Current.MainWindow, "The product release does not match. Data will not be downloaded to device!", "Product Release", MessageBoxButton.OK, MessageBoxImage.Error);
+                        PauseDeviceConnectionThread = false;
                         return;
                     }
 
@@ -940,6 +951,7 @@ namespace DeviceManager.WPF
                     {
                         if (System.Windows.MessageBox.Show(Application.Current.MainWindow, "The program number differs. Please ensure all settings is correct when you save after the upload is complete. Are you sure you want to continue?", "Confirm", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No)
                         {
+                            PauseDeviceConnectionThread = false;
                             return;
                         }
                     }
@@ -959,6 +971,7 @@ namespace DeviceManager.WPF
                 {
                     if (System.Windows.MessageBox.Show(Application.Current.MainWindow, "The device is still locked. If you continue all maps will be overwritten with the uploading map. Are you sure you want to continue?", "Confirm", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No)
                     {
+                        PauseDeviceConnectionThread = false;
                         return;
                     }
                     else
@@ -988,6 +1001,7 @@ namespace DeviceManager.WPF
             catch (Exception ex)
             {
                 PauseDeviceConnectionThread = false;
+                statusLabel.Content = "Save was not successful. Please try again.";
 
                 TuningFactory.LogError("Error occured uploading the map to the device. Error: " + ex.ToString());
             }
@@ -1031,24 +1045,27 @@ namespace DeviceManager.WPF
                         // Commands still queued from before the save are discarded, so they cannot
                         // be sent over the new data.
                         commands.Clear();
-                        DateTime checkTime = DateTime.Now.AddMinutes(1);
+                    }));
+                    DateTime checkTime = DateTime.Now.AddMinutes(1);
 
-                        // After a save, this waits up to one minute for the device to answer a
-                        // product table read, retrying every 250 ms. It then reads the setup table
-                        // whether or not an answer came.
-                        while (DateTime.Now < checkTime)
+                    // After a save, this waits up to one minute for the device to answer a
+                    // product table read, retrying every 250 ms. It then reads the setup table
+                    // whether or not an answer came. Both run on this worker, not the UI thread.
+                    while (DateTime.Now < checkTime)
+                    {
+                        byte[] readTime = connectionFactory.ReadProductTable();
+
+                        if (readTime != null && readTime.Length > 0)
                         {
-                            byte[] readTime = connectionFactory.ReadProductTable();
-
-                            if (readTime != null && readTime.Length > 0)
-                            {
-                                break;
-                            }
-                            System.Threading.Thread.Sleep(250);
+                            break;
                         }
+                        System.Threading.Thread.Sleep(250);
+                    }
 
-                        byte[] deviceNewSetupData = connectionFactory.ReadSetupDataTable();
+                    byte[] deviceNewSetupData = connectionFactory.ReadSetupDataTable();
 
+                    this.Dispatcher.Invoke(new Action(() =>
+                    {
                         if (deviceNewSetupData != null && deviceNewSetupData.Length > 0)
                         {
                             this.Dispatcher.Invoke(new Action(() =>

@@ -79,7 +79,6 @@ namespace DeviceManager.WPF.Controls.Login
                 // inside this handler.
                 MessageBox.Show((string)this.FindResource("invalidLoginMessage"), (string)this.FindResource("invalidLoginTitle"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 TuningFactory.LogError("An error occured during the login procedure. Error: " + ex.ToString());
-                SetSessionLoginMemberDetails(null, "");
             }
         }
 
