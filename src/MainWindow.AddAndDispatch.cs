@@ -192,9 +192,9 @@ namespace DeviceManager.WPF
           web.Headers.Add(HttpRequestHeader.Authorization, "Basic " + appAuthKey);
           var returnedData = web.UploadString(new Uri(ApplicationBranding.PortalURL + "/softwarecontroller/addDevice"), "POST", json);
 
-          var clasResult = Newtonsoft.Json.JsonConvert.DeserializeObject<TuningLibrary.BL.Entities.Security.ResponseDTO>(returnedData);
+          var addResult = Newtonsoft.Json.JsonConvert.DeserializeObject<TuningLibrary.BL.Entities.Security.ResponseDTO>(returnedData);
 
-          if (clasResult.Success == true)
+          if (addResult.Success == true)
           {
             // Product info is re-read from the device only after the portal accepts it, and portal
             // details are reloaded so the screens reflect the registration.
@@ -216,7 +216,7 @@ namespace DeviceManager.WPF
           {
             this.Dispatcher.Invoke(new Action(() =>
             {
-              MessageBox.Show(Application.Current.MainWindow, clasResult.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+              MessageBox.Show(Application.Current.MainWindow, addResult.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }));
           }
         }
@@ -400,8 +400,8 @@ namespace DeviceManager.WPF
             web.Headers.Add(HttpRequestHeader.Authorization, "Basic " + appAuthKey);
             var returnedData = web.UploadString(new Uri(ApplicationBranding.PortalURL + "/softwarecontroller/markDeviceAsDispatch"), "POST", json);
 
-            var clasResult = Newtonsoft.Json.JsonConvert.DeserializeObject<TuningLibrary.BL.Entities.Security.ResponseDTO>(returnedData);
-            if (clasResult.Success == true)
+            var dispatchResult = Newtonsoft.Json.JsonConvert.DeserializeObject<TuningLibrary.BL.Entities.Security.ResponseDTO>(returnedData);
+            if (dispatchResult.Success == true)
             {
               this.Dispatcher.Invoke(new Action(() =>
               {
@@ -419,7 +419,7 @@ namespace DeviceManager.WPF
             {
               this.Dispatcher.Invoke(new Action(() =>
               {
-                MessageBox.Show(Application.Current.MainWindow, clasResult.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBox.Show(Application.Current.MainWindow, dispatchResult.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
               }));
             }
           }
@@ -455,7 +455,7 @@ namespace DeviceManager.WPF
         {
           // Dispatch group data is fetched only for member type 5. For others, nothing changes
           // here, including the label.
-          if (this.SessionMember.MemberTypeID == 5)
+          if (this.SessionMember.MemberTypeID == (int)MemberTypes.Manufacturer)
           {
             dispatchGroupInfoRow.Height = new GridLength(22);
             using (var web = new WebClient())
@@ -522,7 +522,7 @@ namespace DeviceManager.WPF
       // does nothing visible.
       if (SessionManGroupData != null && SessionManGroupData.DeviceSerialNumbers != null && SessionManGroupData.DeviceSerialNumbers.Count > 0)
         if (this.SessionMember != null)
-          if (this.SessionMember.MemberTypeID == 5)
+          if (this.SessionMember.MemberTypeID == (int)MemberTypes.Manufacturer)
           {
             // The dispatch window holds the same confirmation, and chooses where the group goes.
             dispatchWindow = new Controls.DispatchControl.DispatchControl(this.SendManufacturerDispatchGroup, ApplicationBranding.CustomerCode, SessionManGroupData.DeviceSerialNumbers.Count)

@@ -196,7 +196,7 @@ namespace DeviceManager.WPF
                 // The login button is offered again only when the label reports the device as
                 // missing on the portal and is visible; the string must match the label text
                 // exactly.
-                if (codeSpaceErasedLabel.Content.ToString() == "Device not detected on the portal" && codeSpaceErasedLabel.IsVisible)
+                if (deviceWarningLabel.Content.ToString() == "Device not detected on the portal" && deviceWarningLabel.IsVisible)
                     loginButton.Visibility = Visibility.Visible;
                 else
                     loginButton.Visibility = Visibility.Hidden;
@@ -559,7 +559,7 @@ namespace DeviceManager.WPF
                             // the watchdog message.
                             int count = 50;
                             int errorCounter = 0;
-                            while ((string)this.Dispatcher.Invoke(new Func<string>(() => eeziRiderTestButton.Content.ToString())) != "eeziRider\nTest Mode" && count > 0)
+                            while (this.Dispatcher.Invoke(new Func<string>(() => eeziRiderTestButton.Content.ToString())) != "eeziRider\nTest Mode" && count > 0)
                             {
                                 try
                                 {
@@ -1034,7 +1034,7 @@ namespace DeviceManager.WPF
             }));
         }
 
-        private void updateThisFunction()
+        private void ConnectWithOfflineMapCopy()
         {
             var version = this.ProductContext.FirmwareProgramNo.ToString() + "_" + this.ProductContext.SoftwareVersion.ToString();
             // The offline copy is named Disconnected_<program>_<version>.cal; with program 248 and

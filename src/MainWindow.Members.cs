@@ -393,8 +393,8 @@ namespace DeviceManager.WPF
             }
             sponsoredDeviceLabel.Visibility = Visibility.Hidden;
             bootloaderLabel.Visibility = Visibility.Hidden;
-            codeSpaceErasedLabel.Visibility = Visibility.Collapsed;
-            codeSpaceErasedLabel.Content = "";
+            deviceWarningLabel.Visibility = Visibility.Collapsed;
+            deviceWarningLabel.Content = "";
             SetupTableData = null;
         }
 

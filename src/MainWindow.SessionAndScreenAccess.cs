@@ -272,7 +272,7 @@ namespace DeviceManager.WPF
                        // shown for an earlier user or device would stay visible.
                        setBatchNoButton.Visibility = System.Windows.Visibility.Collapsed;
 
-                       codeSpaceErasedLabel.Visibility = Visibility.Collapsed;
+                       deviceWarningLabel.Visibility = Visibility.Collapsed;
 
                        dispatchDeviceButton.Visibility = Visibility.Collapsed;
 
@@ -309,7 +309,7 @@ namespace DeviceManager.WPF
                            logoutButton.Visibility = Visibility.Visible;
                            loginButton.Visibility = Visibility.Collapsed;
 
-                           if (SessionMember.MemberTypeID == (int)DeviceManager.WPF.MemberTypes.Manufacturer)
+                           if (SessionMember.MemberTypeID == (int)MemberTypes.Manufacturer)
                            {
                                ListManufacturerDispatchGroupData();
 
@@ -327,8 +327,8 @@ namespace DeviceManager.WPF
                            // warning. None of the device actions are offered in that case.
                            if (ProductInfo.ProductReleaseID == 0)
                            {
-                               codeSpaceErasedLabel.Visibility = Visibility.Visible;
-                               codeSpaceErasedLabel.Content = "Product release not initialised! Contact manufacturer!";
+                               deviceWarningLabel.Visibility = Visibility.Visible;
+                               deviceWarningLabel.Content = "Product release not initialised! Contact manufacturer!";
                                BreakOutOfConnectionLoop = true;
                            }
                            else if (ConnectedDeviceDetails != null)
@@ -355,7 +355,7 @@ namespace DeviceManager.WPF
                                    // the User check.
                                    if (SessionMember.CompanyID == 1)
                                    {
-                                       if (SessionMember.MemberTypeID == (int)DeviceManager.WPF.MemberTypes.Manufacturer)
+                                       if (SessionMember.MemberTypeID == (int)MemberTypes.Manufacturer)
                                        {
                                            // A manufacturer can dispatch only a device that is New
                                            // and has no batch yet, meaning its batch number is
@@ -402,8 +402,8 @@ namespace DeviceManager.WPF
                                                    {
                                                        //no access
 
-                                                       codeSpaceErasedLabel.Visibility = Visibility.Visible;
-                                                       codeSpaceErasedLabel.Content = "Device was dispatched to Dealer";
+                                                       deviceWarningLabel.Visibility = Visibility.Visible;
+                                                       deviceWarningLabel.Content = "Device was dispatched to Dealer";
                                                    }
                                                    break;
                                                case (int)DeviceStatusGroup.DealerAssigned:
@@ -429,8 +429,8 @@ namespace DeviceManager.WPF
                                                                }
                                                                else
                                                                {
-                                                                   codeSpaceErasedLabel.Visibility = Visibility.Visible;
-                                                                   codeSpaceErasedLabel.Content = "Please load the activator program (252) to accept device";
+                                                                   deviceWarningLabel.Visibility = Visibility.Visible;
+                                                                   deviceWarningLabel.Content = "Please load the activator program (252) to accept device";
                                                                }
                                                            }
                                                            else
@@ -447,8 +447,8 @@ namespace DeviceManager.WPF
                                                                {
                                                                    if (Convert.ToInt32(TuningLibrary.BL.Methods.SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0)) == 0) // check for bootloader
                                                                    {
-                                                                       codeSpaceErasedLabel.Visibility = Visibility.Visible;
-                                                                       codeSpaceErasedLabel.Content = "Bootloader not present";
+                                                                       deviceWarningLabel.Visibility = Visibility.Visible;
+                                                                       deviceWarningLabel.Content = "Bootloader not present";
                                                                    }
                                                                    else
                                                                    {
@@ -459,8 +459,8 @@ namespace DeviceManager.WPF
                                                        }
                                                        else
                                                        {
-                                                           codeSpaceErasedLabel.Visibility = Visibility.Visible;
-                                                           codeSpaceErasedLabel.Content = "Eezirider test is not completed";
+                                                           deviceWarningLabel.Visibility = Visibility.Visible;
+                                                           deviceWarningLabel.Content = "Eezirider test is not completed";
 
                                                            // The test button needs the activator map loaded
                                                            // first. Until then, the file open controls are
@@ -484,8 +484,8 @@ namespace DeviceManager.WPF
 
                                                        if (ConnectedDeviceDetails.BoardSerialNo == "00 00 00 00")
                                                        {
-                                                           codeSpaceErasedLabel.Visibility = Visibility.Visible;
-                                                           codeSpaceErasedLabel.Content = "Activator Program 252 required";
+                                                           deviceWarningLabel.Visibility = Visibility.Visible;
+                                                           deviceWarningLabel.Content = "Activator Program 252 required";
                                                        }
                                                        else
                                                        {
@@ -535,8 +535,8 @@ namespace DeviceManager.WPF
                                                else
                                                {
                                                    //no access
-                                                   codeSpaceErasedLabel.Visibility = Visibility.Visible;
-                                                   codeSpaceErasedLabel.Content = "Device was not dispatched to your dealer details";
+                                                   deviceWarningLabel.Visibility = Visibility.Visible;
+                                                   deviceWarningLabel.Content = "Device was not dispatched to your dealer details";
                                                }
                                                break;
                                            case (int)DeviceStatusGroup.DealerReceived:
@@ -558,8 +558,8 @@ namespace DeviceManager.WPF
                                                else
                                                {
                                                    //no access
-                                                   codeSpaceErasedLabel.Visibility = Visibility.Visible;
-                                                   codeSpaceErasedLabel.Content = "Device was not dispatched to your dealer details";
+                                                   deviceWarningLabel.Visibility = Visibility.Visible;
+                                                   deviceWarningLabel.Content = "Device was not dispatched to your dealer details";
                                                }
                                                break;
                                            case (int)DeviceStatusGroup.Warranty:
@@ -572,7 +572,7 @@ namespace DeviceManager.WPF
                                                break;
                                        }
                                    }
-                                   else if (SessionMember.MemberTypeID == (int)DeviceManager.WPF.MemberTypes.User)
+                                   else if (SessionMember.MemberTypeID == (int)MemberTypes.User)
                                    {
                                        switch (ConnectedDeviceDetails.DeviceStatusTypeID)
                                        {
@@ -588,8 +588,8 @@ namespace DeviceManager.WPF
                                                else
                                                {
                                                    //no access
-                                                   codeSpaceErasedLabel.Visibility = Visibility.Visible;
-                                                   codeSpaceErasedLabel.Content = "Device was not dispatched to customer";
+                                                   deviceWarningLabel.Visibility = Visibility.Visible;
+                                                   deviceWarningLabel.Content = "Device was not dispatched to customer";
                                                }
                                                break;
                                            case (int)DeviceStatusGroup.Warranty:
@@ -625,8 +625,8 @@ namespace DeviceManager.WPF
                                        {
                                            if (ProductInfo.FirmwareProgramNo == 251 || ProductInfo.FirmwareProgramNo == 252)
                                            {
-                                               codeSpaceErasedLabel.Visibility = Visibility.Visible;
-                                               codeSpaceErasedLabel.Content = "Please login in to enable further options on the device";
+                                               deviceWarningLabel.Visibility = Visibility.Visible;
+                                               deviceWarningLabel.Content = "Please login in to enable further options on the device";
                                            }
                                        }
                                    }
@@ -642,8 +642,8 @@ namespace DeviceManager.WPF
                            else
                            {
                                // The device is not on the portal, so only a message is shown.
-                               codeSpaceErasedLabel.Visibility = System.Windows.Visibility.Visible;
-                               codeSpaceErasedLabel.Content = "Device not detected on the portal";
+                               deviceWarningLabel.Visibility = System.Windows.Visibility.Visible;
+                               deviceWarningLabel.Content = "Device not detected on the portal";
                            }
                        }
 
@@ -692,7 +692,7 @@ namespace DeviceManager.WPF
 
                     // When a manufacturer in company 1 logs in while a device is connected that
                     // has no portal record yet, the device is added automatically.
-                    if (DeviceConnectionLive && ProductInfo != null && ConnectedDeviceDetails == null && SessionMember.MemberTypeID == (int)DeviceManager.WPF.MemberTypes.Manufacturer && SessionMember.CompanyID == 1)
+                    if (DeviceConnectionLive && ProductInfo != null && ConnectedDeviceDetails == null && SessionMember.MemberTypeID == (int)MemberTypes.Manufacturer && SessionMember.CompanyID == 1)
                     {
                         PerformAddDevice();
                     }
@@ -755,19 +755,19 @@ namespace DeviceManager.WPF
                        // here can overwrite a message written by SetScreenAccess.
                        if (ApplicationDataViewModel.ErrorCode == 253)
                        {
-                           if (codeSpaceErasedLabel.Visibility != Visibility.Visible)
+                           if (deviceWarningLabel.Visibility != Visibility.Visible)
                            {
-                               codeSpaceErasedLabel.Visibility = Visibility.Visible;
+                               deviceWarningLabel.Visibility = Visibility.Visible;
                            }
-                           codeSpaceErasedLabel.Content = "Code space is erased! Contact manufacturer!";
+                           deviceWarningLabel.Content = "Code space is erased! Contact manufacturer!";
                        }
                        else if (ApplicationDataViewModel.ErrorCode == 24)
                        {
-                           if (codeSpaceErasedLabel.Visibility != Visibility.Visible)
+                           if (deviceWarningLabel.Visibility != Visibility.Visible)
                            {
-                               codeSpaceErasedLabel.Visibility = Visibility.Visible;
+                               deviceWarningLabel.Visibility = Visibility.Visible;
                            }
-                           codeSpaceErasedLabel.Content = "Bootloader Not Present!";
+                           deviceWarningLabel.Content = "Bootloader Not Present!";
                        }
 
 

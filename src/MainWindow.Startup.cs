@@ -778,7 +778,7 @@ namespace DeviceManager.WPF
                         {
                             downloadMatch = getCorrectDir.LastOrDefault(s => s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion));
                             compareMatch = (downloadMatch ?? "").Replace(".zip", "").Replace(ApplicationBranding.TunerName + " Device Manager V", "").Replace(ReleaseVersion, "").Replace(".", "");
-                            if (downloadMatch != null && downloadMatch.Trim() != "" && Convert.ToInt32(compareMatch) > Convert.ToInt32(ChangeSetNo))
+                            if (downloadMatch != null && downloadMatch.Trim() != "" && Convert.ToInt32(compareMatch) > ChangeSetNo)
                             {
                                 Dispatcher.Invoke(new System.Action(() =>
                                 {

@@ -308,7 +308,7 @@ namespace DeviceManager.WPF
                                                         break;
                                                     }
                                                 }
-                                                else if (SessionMember != null && SessionMember.MemberTypeID == 5 && SessionMember.CompanyID == 1 && newProductInfo.FirmwareProgramNo == 251)
+                                                else if (SessionMember != null && SessionMember.MemberTypeID == (int)MemberTypes.Manufacturer && SessionMember.CompanyID == 1 && newProductInfo.FirmwareProgramNo == 251)
                                                 {
                                                     connectionFactory = cf;
                                                     ProductInfo = newProductInfo;
@@ -384,7 +384,7 @@ namespace DeviceManager.WPF
                                                         break;
                                                     }
                                                 }
-                                                else if (ApplicationBranding.CanRebrand && newProductInfo.CustomerLowByte == Convert.ToByte(255) && newProductInfo.CustomerHighByte == Convert.ToByte(255))
+                                                else if (ApplicationBranding.CanRebrand && newProductInfo.CustomerLowByte == 255 && newProductInfo.CustomerHighByte == 255)
                                                 {
                                                     if (ConnectedDeviceDetails != null && SharedDeviceMethods.IsDeviceAllowedForCustomerCode((int)ConnectedDeviceDetails.DeviceType.CustomerCode, ApplicationBranding.CustomerCode))
                                                     {

@@ -60,7 +60,7 @@ namespace DeviceManager.WPF.Methods
             }
             // Each field is written one past the offset it is read from, because of the shift.
             // Convert.ToByte throws for values outside 0–255.
-            setupTableBytes[0] = Convert.ToByte(251);
+            setupTableBytes[0] = 251;
             setupTableBytes[5] = Convert.ToByte(setupTableData.FlashMemory);
             setupTableBytes[14] = Convert.ToByte(setupTableData.Password1);
             setupTableBytes[64] = Convert.ToByte(setupTableData.Password2);
