@@ -24,7 +24,7 @@ namespace DeviceManager.WPF.Controls.Batch
             if (currentSessionNo != "0")
             {
                 // "0" stands for no current session, so the box starts empty instead.
-                batchNumberTextBox.Text = currentSessionNo.ToString();
+                batchNumberTextBox.Text = currentSessionNo;
             }
             else
             {
